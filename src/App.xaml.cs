@@ -79,9 +79,10 @@ public static class AppConfig
     public const string ProductName = "FLUGSTROM 650";
     public const string StudioName = "AlroFen Simulations";
     /// <summary>
-    /// Base URL of the update server, WITH the trailing slash.
+    /// Base URL of the update server, WITH the trailing slash. FG650_SERVER_URL, when set, points
+    /// it at another server, such as the stand-in in stubs/LicenseServer.
     /// </summary>
-    public const string ServerBaseUrl = "https://updates.example/";
+    public static string ServerBaseUrl => Environment.GetEnvironmentVariable("FG650_SERVER_URL") ?? "https://updates.example/";
     public const string PackageFolderName = "Ultra-Long Range Business Jets";
     public const string SigningPublicKeySpki = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEywjoutkyxr7SZ+teJXaP+kBsvKdVCGHlEkw3/nsQIsvgPKlVMiJ0Xnha/CKLs7M+HZdIpe62HNSjds5TeoNyoQ==";
     public static string UpdaterVersion =>

@@ -19,7 +19,7 @@ public sealed class ApiClient : IDisposable
         // Downloads are limited only by the caller's token.
         _http = new HttpClient
         {
-            BaseAddress = new Uri("https://fg650-updates.example/"),
+            BaseAddress = new Uri(AppConfig.ServerBaseUrl),
             Timeout = Timeout.InfiniteTimeSpan, // per-request tokens instead (downloads are big)
         };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("FG650Updater/" + AppConfig.UpdaterVersion);

@@ -293,7 +293,7 @@ public partial class MainWindow : Window
                         SetMode(Mode.Retry);
                         return;
                     }
-                    await _svc.ActivateAsync(license.Key, accepted.Value.signature, accepted.Value.name,
+                    await _svc.ActivateAsync(license.Key, accepted.Value.Version, accepted.Value.Name,
                         null, _cts.Token);
                 }
                 catch (ApiException e) when (e.Code != "agreement_required") { await HandleApiErrorAsync(e); return; }
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
         try
         {
             var doc = await _svc.GetAgreementAsync(_cts.Token);
-            new AgreementWindow(doc, null, signable: true) { Owner = this }.ShowDialog();
+            new AgreementWindow(doc, null, viewOnly: true) { Owner = this }.ShowDialog();
         }
         catch (ApiException ex) { SetStatus(ex.Message, ok: false); }
     }
