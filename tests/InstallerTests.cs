@@ -44,6 +44,23 @@ public class InstallerTests
         Assert.Equal(new[] { "1.1", "1.2" }, backups);
     }
 
+    [Fact]
+    public void Install_CommunityLinkedToAnotherDrive_PlacesPackage()
+    {
+        // /dev/shm is another file system than the temp folder on most Linux machines.
+        var elsewhere = Directory.CreateDirectory(Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : TestSupport.Root, "alrofen-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        try
+        {
+            Directory.Delete(_community);
+            Directory.CreateSymbolicLink(_community, elsewhere);
+            Install("1.0");
+            Install("1.1");
+
+            Assert.Equal("1.1", CommunityLocator.ReadPackageVersion(Path.Combine(elsewhere, Package)));
+        }
+        finally { Directory.Delete(elsewhere, true); }
+    }
+
     [Theory]
     [InlineData("a.cfg", "2.0")] // the package says another version than the release
     [InlineData("../x", "1.1")]  // an entry that climbs out of the folder

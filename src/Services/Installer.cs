@@ -167,14 +167,20 @@ public sealed class Installer
     /// <summary>Moves a directory, even across drives (falls back to copy + delete).</summary>
     private static void MoveDirectory(string src, string dst)
     {
-        // Directory.Move can't cross volumes, so different roots fall back to copy then delete.
+        // Directory.Move can't cross volumes, so different roots fall back to copy then delete. A
+        // junction or symlink can hide another volume behind the same root: the move then fails
+        // with ERROR_NOT_SAME_DEVICE (EXDEV on Unix) and falls back the same way.
         var sameDrive = string.Equals(Path.GetPathRoot(Path.GetFullPath(src)),
                                       Path.GetPathRoot(Path.GetFullPath(dst)),
                                       StringComparison.OrdinalIgnoreCase);
         if (sameDrive)
         {
-            Directory.Move(src, dst);
-            return;
+            try
+            {
+                Directory.Move(src, dst);
+                return;
+            }
+            catch (IOException ex) when (ex.HResult is unchecked((int)0x80070011) or 18) { }
         }
         CopyDirectory(src, dst);
         Directory.Delete(src, recursive: true);

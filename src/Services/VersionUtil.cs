@@ -9,11 +9,14 @@ public static class VersionUtil
         var pb = b.Split('.', '-', '+');
         for (var i = 0; i < Math.Max(pa.Length, pb.Length); i++)
         {
-            // Missing parts count as "0", so "1.2" equals "1.2.0".
+            // Missing parts count as "0", so "1.2" equals "1.2.0". A text part facing a missing one
+            // is a pre-release tag, so "1.0.0-review.1" ranks below "1.0.0".
             var sa = i < pa.Length ? pa[i] : "0";
             var sb = i < pb.Length ? pb[i] : "0";
             int cmp = long.TryParse(sa, out var na) && long.TryParse(sb, out var nb)
                 ? na.CompareTo(nb)
+                : i >= pa.Length ? 1
+                : i >= pb.Length ? -1
                 : string.Compare(sa, sb, StringComparison.OrdinalIgnoreCase);
             // Math.Sign is used because string.Compare may return any magnitude.
             if (cmp != 0) return Math.Sign(cmp);

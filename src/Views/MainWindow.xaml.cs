@@ -140,6 +140,11 @@ public partial class MainWindow : Window
                 SetStatus("Microsoft Flight Simulator is closed. Click Install now to update.", true);
                 App.Tray?.Notify($"Install FLUGSTROM 650 {_release?.Version}", "MSFS is closed - click to install the update.");
             }
+            else if (_mode == Mode.Busy)
+            {
+                // A check is still downloading: the transition is handled on a tick after it ends.
+                return;
+            }
             else if (_background && !IsVisible)
             {
                 // Nothing was pending and nothing failed: there's nothing to show.
@@ -161,7 +166,7 @@ public partial class MainWindow : Window
         // Declining activation closes the window without any check.
         if (_svc.License.Load() is null)
         {
-            if (!PromptActivation()) { Close(); return; }
+            if (!PromptActivation()) { SetMode(Mode.Retry); Close(); return; }
         }
         await CheckAsync();
     }
@@ -273,14 +278,14 @@ public partial class MainWindow : Window
             case "code_required":
                 _svc.License.Clear();
                 if (PromptActivation(ex.Message)) await CheckAsync();
-                else Close();
+                else { SetStatus(ex.Message, ok: false); SetMode(Mode.Retry); Close(); }
                 break;
 
             case "agreement_required":
                 var license = _svc.License.Load();
                 // Signing re-activates with the stored key, so without one only a fresh activation
                 // helps.
-                if (license is null) { if (PromptActivation()) await CheckAsync(); else Close(); return; }
+                if (license is null) { if (PromptActivation()) await CheckAsync(); else { SetMode(Mode.Retry); Close(); } return; }
                 try
                 {
                     ShowFromTray();
@@ -297,6 +302,15 @@ public partial class MainWindow : Window
                         null, _cts.Token);
                 }
                 catch (ApiException e) when (e.Code != "agreement_required") { await HandleApiErrorAsync(e); return; }
+                catch (Exception e)
+                {
+                    // Another agreement_required or a local failure ends here instead of leaving
+                    // the window busy.
+                    TitleText.Text = "Something went wrong";
+                    SetStatus(e.Message, ok: false);
+                    SetMode(Mode.Retry);
+                    return;
+                }
                 await CheckAsync();
                 break;
 
@@ -327,6 +341,8 @@ public partial class MainWindow : Window
                 "FLUGSTROM 650", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (choice != MessageBoxResult.OK) return;
         }
+        // A timer re-check may have run while the box was open; only its finished build installs.
+        if (_mode != Mode.Ready) return;
 
         // Local copies pin what the worker thread uses, since CheckAsync nulls these fields.
         var release = _release;
@@ -418,7 +434,7 @@ public partial class MainWindow : Window
 
         // Once deactivated, the window is only useful with a new activation. Declining closes it.
         if (PromptActivation()) await CheckAsync();
-        else Close();
+        else { SetMode(Mode.Retry); Close(); }
     }
 
     private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
