@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         // Declining activation closes the window without any check.
         if (_svc.License.Load() is null)
         {
-            if (!PromptActivation()) { SetMode(Mode.Retry); Close(); return; }
+            if (!PromptActivation()) { Close(); return; }
         }
         await CheckAsync();
     }
@@ -175,7 +175,10 @@ public partial class MainWindow : Window
     {
         ShowFromTray();
         var window = new ActivationWindow(_svc, message) { Owner = this };
-        return window.ShowDialog() == true;
+        if (window.ShowDialog() == true) return true;
+        // Declined: the window may only hide to the tray, so it must not stay busy.
+        SetMode(Mode.Retry);
+        return false;
     }
 
     private async System.Threading.Tasks.Task CheckAsync()
@@ -278,14 +281,14 @@ public partial class MainWindow : Window
             case "code_required":
                 _svc.License.Clear();
                 if (PromptActivation(ex.Message)) await CheckAsync();
-                else { SetStatus(ex.Message, ok: false); SetMode(Mode.Retry); Close(); }
+                else { SetStatus(ex.Message, ok: false); Close(); }
                 break;
 
             case "agreement_required":
                 var license = _svc.License.Load();
                 // Signing re-activates with the stored key, so without one only a fresh activation
                 // helps.
-                if (license is null) { if (PromptActivation()) await CheckAsync(); else { SetMode(Mode.Retry); Close(); } return; }
+                if (license is null) { if (PromptActivation()) await CheckAsync(); else Close(); return; }
                 try
                 {
                     ShowFromTray();
@@ -434,7 +437,7 @@ public partial class MainWindow : Window
 
         // Once deactivated, the window is only useful with a new activation. Declining closes it.
         if (PromptActivation()) await CheckAsync();
-        else { SetMode(Mode.Retry); Close(); }
+        else Close();
     }
 
     private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
