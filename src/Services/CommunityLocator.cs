@@ -47,7 +47,7 @@ public sealed class CommunityLocator
 
     public string? GetInstalledVersion(string communityFolder)
     {
-        var dir = Path.Combine(communityFolder, "Ultra-Long Range Business Jets");
+        var dir = Path.Combine(communityFolder, AppConfig.PackageFolderName);
         var manifest = Path.Combine(dir, "manifest.json");
         if (!File.Exists(manifest)) return null;
         // Null means nothing is installed; "unknown" means installed but the version couldn't be

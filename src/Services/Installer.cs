@@ -23,7 +23,7 @@ public sealed class Installer
         if (IsSimRunning())
             throw new InstallException("Close Microsoft Flight Simulator 2024 before installing.");
 
-        var targetDir = Path.Combine(communityFolder, "Ultra-Long Range Business Jets");
+        var targetDir = Path.Combine(communityFolder, AppConfig.PackageFolderName);
         var td = new DirectoryInfo(targetDir);
         // If the package folder is a link, install into its real target so the link itself stays
         // in place.
@@ -157,7 +157,7 @@ public sealed class Installer
     private static string? FindPackageRoot(string staging)
     {
         if (File.Exists(Path.Combine(staging, "manifest.json"))) return staging;
-        var named = Path.Combine(staging, "Ultra-Long Range Business Jets");
+        var named = Path.Combine(staging, AppConfig.PackageFolderName);
         if (File.Exists(Path.Combine(named, "manifest.json"))) return named;
         var subs = Directory.GetDirectories(staging).Where(d => File.Exists(Path.Combine(d, "manifest.json"))).ToArray();
         // Zero or several candidate folders are ambiguous and give null.
