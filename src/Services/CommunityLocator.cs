@@ -52,7 +52,7 @@ public sealed class CommunityLocator
         if (!File.Exists(manifest)) return null;
         // Null means nothing is installed; "unknown" means installed but the version couldn't be
         // read.
-        return ReadPackageVersion(Path.GetDirectoryName(manifest)!) ?? "unknown";
+        return ReadPackageVersion(dir) ?? "unknown";
     }
 
     public static string? ReadPackageVersion(string packageFolder)
